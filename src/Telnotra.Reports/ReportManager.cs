@@ -6,7 +6,6 @@ using Telnotra.Data;
 using Telnotra.Data.Wrappers;
 using Telnotra.Entities;
 using Telnotra.Exceptions;
-using Telnotra.Logging;
 using Telnotra.Reports;
 using Telnotra.Reports.Data;
 using Telnotra.Reports.Properties;

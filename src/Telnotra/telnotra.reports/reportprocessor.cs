@@ -482,8 +482,8 @@ namespace Telnotra.Reports
         try
         {
           BaseFont = BaseFont.CreateFont(BaseFont.HELVETICA, BaseFont.CP1252, false);
-          DefaultFont = FontFactory.GetFont("Segoe UI", 10, Font.NORMAL, BaseColor.BLACK);
-          DateFont = FontFactory.GetFont("Segoe UI", 8, Font.ITALIC, BaseColor.BLACK);
+          DefaultFont = FontFactory.GetFont("Segoe UI", 10, Font.NORMAL, BaseColor.Black);
+          DateFont = FontFactory.GetFont("Segoe UI", 8, Font.ITALIC, BaseColor.Black);
           
           cb = writer.DirectContent;
           headerTemplate = cb.CreateTemplate(100, 100);
@@ -1066,7 +1066,7 @@ namespace Telnotra.Reports
 
     public void GenerarPDF(string filename)
     {
-      using (Document document = new Document(Reporte.Orientacion == TipoOrientacion.Apaisado ? PageSize.LETTER.Rotate() : PageSize.LETTER))
+      using (Document document = new Document(Reporte.Orientacion == TipoOrientacion.Apaisado ? PageSize.Letter.Rotate() : PageSize.Letter))
       {
         using (System.IO.FileStream output = System.IO.File.Create(filename))
         {
@@ -1095,12 +1095,12 @@ namespace Telnotra.Reports
       document.AddAuthor(NombreProyecto + " ® Telnotra Software");
       document.AddTitle(Reporte.Titulo);
 
-      DefaultFont = FontFactory.GetFont("Segoe UI", 8, Font.NORMAL, BaseColor.BLACK);
-      TitleFont = FontFactory.GetFont("Segoe UI", 22, Font.NORMAL, BaseColor.BLACK);
-      SubtitleFont = FontFactory.GetFont("Segoe UI", 16, Font.NORMAL, BaseColor.BLACK);
-      CompanyFont = FontFactory.GetFont("Segoe UI", 9, Font.NORMAL, BaseColor.BLACK);
+      DefaultFont = FontFactory.GetFont("Segoe UI", 8, Font.NORMAL, BaseColor.Black);
+      TitleFont = FontFactory.GetFont("Segoe UI", 22, Font.NORMAL, BaseColor.Black);
+      SubtitleFont = FontFactory.GetFont("Segoe UI", 16, Font.NORMAL, BaseColor.Black);
+      CompanyFont = FontFactory.GetFont("Segoe UI", 9, Font.NORMAL, BaseColor.Black);
 
-      DateFont = FontFactory.GetFont("Segoe UI", 8, Font.ITALIC, BaseColor.BLACK);
+      DateFont = FontFactory.GetFont("Segoe UI", 8, Font.ITALIC, BaseColor.Black);
 
       BaseColor defaultColor = new BaseColor(240, 240, 240);
       BaseColor alternateColor = new BaseColor(250, 250, 250);
@@ -1312,7 +1312,7 @@ namespace Telnotra.Reports
               PdfPCell c_Cell = new PdfPCell(new Phrase(data, DefaultFont));
               c_Cell.BorderWidth = PdfPCell.NO_BORDER;
               c_Cell.BorderWidthBottom = 0.5f;
-              c_Cell.BorderColorBottom = BaseColor.GRAY;
+              c_Cell.BorderColorBottom = BaseColor.Gray;
               c_Cell.HorizontalAlignment = valueAlign;
               if (mainColorSwitch)
               {
