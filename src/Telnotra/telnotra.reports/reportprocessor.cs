@@ -225,7 +225,6 @@ namespace Telnotra.Reports
                   sValue = string.Empty;
                   if(!Convert.IsDBNull(value))
                   {
-                    ColumnFormat columnFormat = formats[ncolumns];
                     if(isfirst)
                     {
                       if(formats[ncolumns] == ColumnFormat.DATE)
@@ -241,6 +240,7 @@ namespace Telnotra.Reports
                         }
                       }
                     }
+                    ColumnFormat columnFormat = formats[ncolumns];
                     switch(columnFormat)
                     {
                       case ColumnFormat.BOOLEAN:
