@@ -18,18 +18,18 @@ namespace Telnotra.Data.Commands
     {
         private readonly Dictionary<String, Object> valores = new Dictionary<String, Object>(StringComparer.OrdinalIgnoreCase);
 
-        public Command(String texto, CommandType tipo)
-        {
-            Texto = texto;
-            Tipo = tipo;
-        }
-
         /// <summary>
         /// Texto del comando: el nombre del procedimiento o la consulta.
         /// </summary>
-        public String Texto { get; private set; }
+        private readonly String texto;
 
-        public CommandType Tipo { get; private set; }
+        private readonly CommandType tipo;
+
+        public Command(String texto, CommandType tipo)
+        {
+            this.texto = texto;
+            this.tipo = tipo;
+        }
 
         /// <summary>
         /// Tiempo de espera en segundos.
@@ -41,15 +41,14 @@ namespace Telnotra.Data.Commands
         /// </summary>
         public Object this[String nombre]
         {
-            get { return valores[nombre]; }
             set { valores[nombre] = value ?? DBNull.Value; }
         }
 
         internal DbCommand Crear(DbConnection conexion, DbTransaction transaccion)
         {
             DbCommand command = conexion.CreateCommand();
-            command.CommandText = Texto;
-            command.CommandType = Tipo;
+            command.CommandText = texto;
+            command.CommandType = tipo;
             command.CommandTimeout = Timeout;
             command.Transaction = transaccion;
 

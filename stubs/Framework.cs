@@ -44,9 +44,9 @@ namespace Telnotra.Entities
             Nombre = Convert.ToString(reader["Nombre"]);
         }
 
-        public String Valor { get; set; }
+        public String Valor { get; private set; }
 
-        public String Nombre { get; set; }
+        public String Nombre { get; private set; }
     }
 
     public class ValoresCampo : List<ValorCampo>
