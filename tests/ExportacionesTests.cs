@@ -201,5 +201,32 @@ namespace Telnotra.Reports.Tests
 
             Assert.StartsWith("\"01/03/2026 09:15:30\", ", File.ReadAllLines(archivo)[1]);
         }
+
+        [Fact]
+        public void GenerarPDFyCSV_EscribenEnterosDoblesYHorasDeLaBase()
+        {
+            Reporte reporte = new Reporte { Nombre = "Inventario", Titulo = "Inventario" };
+            reporte.Parametros.Add(new Parametro { Nombre = "Existencia", Tipo = TipoParametro.Propiedad, TipoCalculo = TipoCalculo.Sumar });
+            reporte.SubReportes.Add(new SubReporte { Nombre = "Inventario", Titulo = "Inventario" });
+            DataSet datos = new DataSet();
+            DataTable tabla = datos.Tables.Add("Inventario");
+            tabla.Columns.Add("Existencia", typeof(Int32));
+            tabla.Columns.Add("Registros", typeof(Int64));
+            tabla.Columns.Add("Promedio", typeof(Double));
+            tabla.Columns.Add("Hora", typeof(TimeSpan));
+            tabla.Rows.Add(10, 3000000000L, 2.5, new TimeSpan(14, 5, 9));
+            tabla.Rows.Add(5, 1L, 1.25, new TimeSpan(8, 0, 0));
+            ReportProcessor procesador = new ReportProcessor { Reporte = reporte, Data = datos };
+
+            MemoryStream salida = new MemoryStream();
+            procesador.GenerarPDF(new iTextSharp.text.Document(), salida);
+            String contenido = Encoding.Latin1.GetString(new PdfReader(salida.ToArray()).GetPageContent(1));
+            foreach (String texto in new[] { "(3,000,000,000)", "(2.50)", "(02:05:09", "(15.00)" })
+                Assert.Contains(texto, contenido);
+
+            String archivo = Path.Combine(carpeta, "reporte.csv");
+            procesador.GenerarCSV(archivo);
+            Assert.Equal("\"10\", \"3000000000\", \"2.5\", \"14:05:09\", ", File.ReadAllLines(archivo)[1]);
+        }
     }
 }

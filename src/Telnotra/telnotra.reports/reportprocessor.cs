@@ -253,7 +253,7 @@ namespace Telnotra.Reports
                         sValue = ((DateTime)value).ToString("dd/MM/yyyy HH:mm:ss");
                         break;
                       case ColumnFormat.TIME:
-                        sValue = ((DateTime)value).ToString("HH:mm:ss");
+                        sValue = (value is TimeSpan ? DateTime.MinValue.Add((TimeSpan)value) : (DateTime)value).ToString("HH:mm:ss");
                         break;
                       case ColumnFormat.NUMBER:
                       case ColumnFormat.UNUMBER:
@@ -1289,18 +1289,18 @@ namespace Telnotra.Reports
                     data = ((DateTime)value).ToString(@"dd/MM/yyyy hh:mm:ss tt", culture);
                     break;
                   case ColumnFormat.TIME:
-                    data = ((DateTime)value).ToString(@"hh:mm:ss tt", culture);
+                    data = (value is TimeSpan ? DateTime.MinValue.Add((TimeSpan)value) : (DateTime)value).ToString(@"hh:mm:ss tt", culture);
                     break;
                   case ColumnFormat.NUMBER:
-                    data = ((int)value).ToString("N0", culture);
+                    data = Convert.ToInt64(value).ToString("N0", culture);
                     valueAlign = Element.ALIGN_RIGHT;
                     break;
                   case ColumnFormat.UNUMBER:
-                    data = ((uint)value).ToString("N0", culture);
+                    data = Convert.ToUInt64(value).ToString("N0", culture);
                     valueAlign = Element.ALIGN_RIGHT;
                     break;
                   case ColumnFormat.MONEY:
-                    data = ((decimal)value).ToString("N2", culture);
+                    data = Convert.ToDecimal(value).ToString("N2", culture);
                     valueAlign = Element.ALIGN_RIGHT;
                     break;
                   default:
@@ -1326,7 +1326,7 @@ namespace Telnotra.Reports
               {
                 if ((tipo == TipoCalculo.Sumar) || (tipo == TipoCalculo.Total) || (tipo == TipoCalculo.Promedio))
                 {
-                  calcular[lastIndex] = Convert.ToDecimal(calcular[lastIndex]) + ((decimal)value);
+                  calcular[lastIndex] = Convert.ToDecimal(calcular[lastIndex]) + Convert.ToDecimal(value);
                 }
               }
               else if ((tipo == TipoCalculo.Contar_Numeros) || (tipo == TipoCalculo.Contar_Textos))
