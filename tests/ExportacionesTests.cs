@@ -64,6 +64,7 @@ namespace Telnotra.Reports.Tests
         public void GenerarCSV_EscribeCadaTablaSinColumnasId()
         {
             String archivo = Path.Combine(carpeta, "reporte.csv");
+            File.WriteAllText(archivo, new String('x', 1000));
             CrearProcesador().GenerarCSV(archivo);
 
             String[] lineas = File.ReadAllLines(archivo, Encoding.UTF8);
@@ -115,6 +116,20 @@ namespace Telnotra.Reports.Tests
         }
 
         [Fact]
+        public void GenerarExcel_GrupoYSubgrupoTomanSoloLosRegistrosDeSuGrupo()
+        {
+            ReportProcessor procesador = CrearProcesador();
+            procesador.Reporte.SubReportes[1].Grupos = "Zona|Concepto";
+
+            using (ExcelPackage libro = GenerarExcel(procesador))
+            {
+                ExcelWorksheet detalle = libro.Workbook.Worksheets["Detalle"];
+                Assert.Equal(new Object[] { "Detalle por zona", "Norte", "Tornillos", "Tuercas", "Sur", "Clavos" },
+                    detalle.Cells[1, 1, detalle.Dimension.End.Row, 1].Where(c => c.StyleName == "subtitle").Select(c => c.Value));
+            }
+        }
+
+        [Fact]
         public void GenerarJSON_EscribeUnaListaPorTabla()
         {
             String archivo = Path.Combine(carpeta, "reporte.json");
@@ -161,6 +176,15 @@ namespace Telnotra.Reports.Tests
                 Assert.Equal("tfoot", hoja.Cells["C11"].StyleName);
                 Assert.Empty(hoja.Cells["C12"].Formula);
             }
+
+            procesador.Reporte.Totales = LogicalReporte.Falso;
+            procesador.Reporte.SubReportes[0].Totales = LogicalReporte.Verdadero;
+            using (ExcelPackage libro = GenerarExcel(procesador))
+            {
+                ExcelWorksheet hoja = libro.Workbook.Worksheets["Resumen"];
+                Assert.Equal("tfoot", hoja.Cells["C11"].StyleName);
+                Assert.Empty(hoja.Cells["C12"].Formula);
+            }
         }
 
         [Fact]
@@ -203,7 +227,7 @@ namespace Telnotra.Reports.Tests
         }
 
         [Fact]
-        public void GenerarPDFyCSV_EscribenEnterosDoblesYHorasDeLaBase()
+        public void GenerarPDFCSVyExcel_EscribenEnterosDoblesFechasYHorasDeLaBase()
         {
             Reporte reporte = new Reporte { Nombre = "Inventario", Titulo = "Inventario" };
             reporte.Parametros.Add(new Parametro { Nombre = "Existencia", Tipo = TipoParametro.Propiedad, TipoCalculo = TipoCalculo.Sumar });
@@ -214,19 +238,29 @@ namespace Telnotra.Reports.Tests
             tabla.Columns.Add("Registros", typeof(Int64));
             tabla.Columns.Add("Promedio", typeof(Double));
             tabla.Columns.Add("Hora", typeof(TimeSpan));
-            tabla.Rows.Add(10, 3000000000L, 2.5, new TimeSpan(14, 5, 9));
-            tabla.Rows.Add(5, 1L, 1.25, new TimeSpan(8, 0, 0));
+            tabla.Columns.Add("Entrada", typeof(DateTime));
+            tabla.Columns.Add("Salida", typeof(DateTime));
+            tabla.Rows.Add(10, 3000000000L, 2.5, new TimeSpan(14, 5, 9), new DateTime(2026, 3, 1, 9, 15, 0), DateTime.MinValue.AddHours(18.5));
+            tabla.Rows.Add(5, 1L, 1.25, new TimeSpan(8, 0, 0), new DateTime(2026, 3, 2), DateTime.MinValue.AddHours(19));
+            tabla.Rows.Add(DBNull.Value, 1L, 1.25, new TimeSpan(8, 0, 0), new DateTime(2026, 3, 2), DateTime.MinValue.AddHours(19));
             ReportProcessor procesador = new ReportProcessor { Reporte = reporte, Data = datos };
 
             MemoryStream salida = new MemoryStream();
             procesador.GenerarPDF(new iTextSharp.text.Document(), salida);
             String contenido = Encoding.Latin1.GetString(new PdfReader(salida.ToArray()).GetPageContent(1));
-            foreach (String texto in new[] { "(3,000,000,000)", "(2.50)", "(02:05:09", "(15.00)" })
+            foreach (String texto in new[] { "(3,000,000,000)", "(2.50)", "(02:05:09", "(01/03/2026 09:15:00", "(06:30:00", "(15.00)" })
                 Assert.Contains(texto, contenido);
 
             String archivo = Path.Combine(carpeta, "reporte.csv");
             procesador.GenerarCSV(archivo);
-            Assert.Equal("\"10\", \"3000000000\", \"2.5\", \"14:05:09\", ", File.ReadAllLines(archivo)[1]);
+            Assert.Equal("\"10\", \"3000000000\", \"2.5\", \"14:05:09\", \"01/03/2026 09:15:00\", \"18:30:00\", ", File.ReadAllLines(archivo)[1]);
+
+            using (ExcelPackage libro = GenerarExcel(procesador))
+            {
+                ExcelWorksheet hoja = libro.Workbook.Worksheets["Inventario"];
+                Assert.Equal("dd/MM/yyyy HH:mm", hoja.Cells["E9"].Style.Numberformat.Format);
+                Assert.Equal("HH:mm:ss AM/PM", hoja.Cells["F9"].Style.Numberformat.Format);
+            }
         }
     }
 }

@@ -142,7 +142,7 @@ namespace Telnotra.Reports
     {
       String line;
 
-      using(FileStream f = File.OpenWrite(filename))
+      using(FileStream f = File.Create(filename))
       {
         using(StreamWriter s = new StreamWriter(f, Encoding.UTF8))
         {
@@ -230,11 +230,11 @@ namespace Telnotra.Reports
                       if(formats[ncolumns] == ColumnFormat.DATE)
                       {
                         DateTime date = (DateTime)value;
-                        if((date.Second > 0) && (date.Day > 0))
+                        if((date.TimeOfDay.Ticks > 0) && (date.Date > DateTime.MinValue))
                         {
                           formats[ncolumns] = ColumnFormat.DATETIME;
                         }
-                        else if(date.Second > 0)
+                        else if(date.TimeOfDay.Ticks > 0)
                         {
                           formats[ncolumns] = ColumnFormat.TIME;
                         }
@@ -585,7 +585,7 @@ namespace Telnotra.Reports
       foreach(DataTable table in Data.Tables)
       {
         String groupings = Reporte.Grupos;
-        subReporteTieneTotales = false;
+        subReporteTieneTotales = subReporte != null && subReporte.Totales == LogicalReporte.Verdadero;
         if(subReporte != null)
         {
           row += 2;
@@ -705,7 +705,7 @@ namespace Telnotra.Reports
             }
             else
             {
-              procesado = this.ProcesarGrupo(subgrupo, ws, t, dataRows, tieneTotales, subReporteTieneTotales, ref row, out visibleColCount, ref rowIndex);
+              procesado = this.ProcesarGrupo(subgrupo, ws, t, dataRows.Where(r => key.Equals(r[groupField])), tieneTotales, subReporteTieneTotales, ref row, out visibleColCount, ref rowIndex);
             }
           }
         }
@@ -824,15 +824,14 @@ namespace Telnotra.Reports
             {
               if (first)
               {
-                first = false;
                 if (formatos[colIndex] == ColumnFormat.DATE)
                 {
                   DateTime value = (DateTime)register[colIndex];
-                  if ((value.Second > 0) && (value.Day > 0))
+                  if ((value.TimeOfDay.Ticks > 0) && (value.Date > DateTime.MinValue))
                   {
                     formatos[colIndex] = ColumnFormat.DATETIME;
                   }
-                  else if (value.Second > 0)
+                  else if (value.TimeOfDay.Ticks > 0)
                   {
                     formatos[colIndex] = ColumnFormat.TIME;
                   }
@@ -854,6 +853,7 @@ namespace Telnotra.Reports
             }
             colIndex++;
           }
+          first = false;
 
           rowCount++;
           if ((rowCount == registerCount && tieneTotales) || subReporteTieneTotales)
@@ -1258,15 +1258,14 @@ namespace Telnotra.Reports
 
               if (firstRow && !Convert.IsDBNull(value))
               {
-                firstRow = false;
                 if (formatos[col] == ColumnFormat.DATE)
                 {
                   DateTime time = (DateTime)value;
-                  if ((time.Second > 0) && (time.Day > 0))
+                  if ((time.TimeOfDay.Ticks > 0) && (time.Date > DateTime.MinValue))
                   {
                     formatos[col] = ColumnFormat.DATETIME;
                   }
-                  else if (time.Second > 0)
+                  else if (time.TimeOfDay.Ticks > 0)
                   {
                     formatos[col] = ColumnFormat.TIME;
                   }
@@ -1326,7 +1325,7 @@ namespace Telnotra.Reports
               {
                 if ((tipo == TipoCalculo.Sumar) || (tipo == TipoCalculo.Total) || (tipo == TipoCalculo.Promedio))
                 {
-                  calcular[lastIndex] = Convert.ToDecimal(calcular[lastIndex]) + Convert.ToDecimal(value);
+                  calcular[lastIndex] = Convert.ToDecimal(calcular[lastIndex]) + (Convert.IsDBNull(value) ? 0 : Convert.ToDecimal(value));
                 }
               }
               else if ((tipo == TipoCalculo.Contar_Numeros) || (tipo == TipoCalculo.Contar_Textos))
@@ -1336,6 +1335,7 @@ namespace Telnotra.Reports
             }
             col++;
           }
+          firstRow = false;
           row++;
           resultCount++;
         }
