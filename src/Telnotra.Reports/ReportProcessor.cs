@@ -57,7 +57,7 @@ namespace Telnotra.Reports
 
     #region Private constants
 
-    private string stDetault = "default";
+    private string stDefault = "default";
     private string stReportTitle = "report";
     private string stReportDate = "report_date";
     private string stTitle = "title";
@@ -150,11 +150,11 @@ namespace Telnotra.Reports
           List<ColumnFormat> formats = new List<ColumnFormat>();
           int ncolumns = 0;
           int colcount = 0;
-          int num = 0;
+          int tableIndex = 0;
           CultureInfo culture = new CultureInfo("es-MX");
           foreach(DataTable table in Data.Tables)
           {
-            if(num > 0)
+            if(tableIndex > 0)
             {
               s.WriteLine(string.Empty);
               s.WriteLine(string.Empty);
@@ -280,7 +280,7 @@ namespace Telnotra.Reports
               isfirst = false;
             }
 
-            num++;
+            tableIndex++;
           }
         }
       }
@@ -510,7 +510,7 @@ namespace Telnotra.Reports
       pkg.Workbook.Properties.Title = Reporte.Titulo;
 
       ExcelNamedStyleXml e_Style;
-      e_Style = pkg.Workbook.Styles.CreateNamedStyle(stDetault);
+      e_Style = pkg.Workbook.Styles.CreateNamedStyle(stDefault);
       e_Style.Style.Font.Name = "Segoe UI";
       e_Style.Style.Font.Size = 10;
       e_Style.Style.Font.Color.SetColor(Color.Black);
@@ -570,7 +570,7 @@ namespace Telnotra.Reports
 
       ExcelWorksheet ws = pkg.Workbook.Worksheets.Add(Reporte.Nombre);
       ws.Name = Reporte.Nombre;
-      ws.Cells.StyleName = stDetault;
+      ws.Cells.StyleName = stDefault;
 
       SubReporte subReporte = null;
       if(Reporte.SubReportes.Count > 0)
@@ -639,7 +639,7 @@ namespace Telnotra.Reports
           {
             ws = pkg.Workbook.Worksheets.Add(subReporte.Nombre);
             ws.Name = subReporte.Nombre;
-            ws.Cells.StyleName = stDetault;
+            ws.Cells.StyleName = stDefault;
 
             row = 1;
             GenerarEncabezadoExcel(ws, ref row);
@@ -839,17 +839,17 @@ namespace Telnotra.Reports
               }
 
               c = ws.Cells[row, columns[colIndex]];
-              object value1;
+              object cellValue;
               if (formatos[colIndex] == ColumnFormat.BOOLEAN)
               {
-                value1 = ((bool)register[colIndex]) ? "SI" : "NO";
+                cellValue = ((bool)register[colIndex]) ? "SI" : "NO";
               }
               else
               {
-                value1 = register[colIndex];
+                cellValue = register[colIndex];
               }
-              c.Value = value1;
-              c.StyleName = stDetault;
+              c.Value = cellValue;
+              c.StyleName = stDefault;
             }
             colIndex++;
           }
@@ -1154,8 +1154,8 @@ namespace Telnotra.Reports
         columns.Clear();
 
 				List<float> colWidth = new List<float>();
-        List<TipoCalculo> calculus = new List<TipoCalculo>();
-        List<object> calcular = new List<object>();
+        List<TipoCalculo> calculos = new List<TipoCalculo>();
+        List<object> totales = new List<object>();
 
         foreach(DataColumn dc in table.Columns)
         {
@@ -1173,8 +1173,8 @@ namespace Telnotra.Reports
             col = col + 1;
             columns.Add(colCount, col);
 
-            calculus.Add(TipoCalculo.Ninguno);
-            calcular.Add(0);
+            calculos.Add(TipoCalculo.Ninguno);
+            totales.Add(0);
           }
           else
           {
@@ -1237,7 +1237,7 @@ namespace Telnotra.Reports
                 continue;
               }
               lastIndex = columns[lastIndex];
-              calculus[lastIndex] = parameter.TipoCalculo;
+              calculos[lastIndex] = parameter.TipoCalculo;
             }
           }
         }
@@ -1320,17 +1320,17 @@ namespace Telnotra.Reports
               t_Table.AddCell(c_Cell);
 
               lastIndex = columns[col];
-              TipoCalculo tipo = calculus[lastIndex];
+              TipoCalculo tipo = calculos[lastIndex];
               if (tipo > TipoCalculo.Contar_Textos)
               {
                 if ((tipo == TipoCalculo.Sumar) || (tipo == TipoCalculo.Total) || (tipo == TipoCalculo.Promedio))
                 {
-                  calcular[lastIndex] = Convert.ToDecimal(calcular[lastIndex]) + (Convert.IsDBNull(value) ? 0 : Convert.ToDecimal(value));
+                  totales[lastIndex] = Convert.ToDecimal(totales[lastIndex]) + (Convert.IsDBNull(value) ? 0 : Convert.ToDecimal(value));
                 }
               }
               else if ((tipo == TipoCalculo.Contar_Numeros) || (tipo == TipoCalculo.Contar_Textos))
               {
-                calcular[lastIndex] = (int)calcular[lastIndex] + 1;
+                totales[lastIndex] = (int)totales[lastIndex] + 1;
               }
             }
             col++;
@@ -1344,7 +1344,7 @@ namespace Telnotra.Reports
         {
           lastIndex = 0;
           totalCell = null;
-          foreach (TipoCalculo calculus1 in calculus)
+          foreach (TipoCalculo calculus1 in calculos)
           {
             totalCell = null;
             TipoCalculo tipo = calculus1;
@@ -1352,11 +1352,11 @@ namespace Telnotra.Reports
             {
               if (tipo == TipoCalculo.Total)
               {
-                totalCell = new PdfPCell(new Phrase(String.Format(culture, "{0:N2}", calcular[lastIndex]), DefaultFont));
+                totalCell = new PdfPCell(new Phrase(String.Format(culture, "{0:N2}", totales[lastIndex]), DefaultFont));
               }
               else if (tipo == TipoCalculo.Promedio)
               {
-                totalCell = new PdfPCell(new Phrase(String.Format(culture, "{0:N2}", ((decimal)calcular[lastIndex]) / resultCount), DefaultFont));
+                totalCell = new PdfPCell(new Phrase(String.Format(culture, "{0:N2}", ((decimal)totales[lastIndex]) / resultCount), DefaultFont));
               }
             }
             else
@@ -1368,14 +1368,14 @@ namespace Telnotra.Reports
                   break;
                 case TipoCalculo.Contar_Numeros:
                 case TipoCalculo.Contar_Textos:
-                  totalCell = new PdfPCell(new Phrase(String.Format(culture, "{0:N0}", calcular[lastIndex]), DefaultFont));
+                  totalCell = new PdfPCell(new Phrase(String.Format(culture, "{0:N0}", totales[lastIndex]), DefaultFont));
                   break;
                 case TipoCalculo.El_valor_de_la_propiedad:
                   break;
                 default:
                   if (tipo == TipoCalculo.Sumar)
                   {
-                    totalCell = new PdfPCell(new Phrase(String.Format(culture, "{0:N2}", calcular[lastIndex]), DefaultFont));
+                    totalCell = new PdfPCell(new Phrase(String.Format(culture, "{0:N2}", totales[lastIndex]), DefaultFont));
                   }
                   break;
               }
