@@ -80,14 +80,12 @@ namespace Telnotra.Reports
 
     private string EscapeString(object value)
     {
-      string e_Value = String.Format("\"{0}\", ", Convert.ToString(value).Replace("\"", "'"));
-      return e_Value;
+      return String.Format("\"{0}\", ", Convert.ToString(value).Replace("\"", "'"));
     }
 
     private string EscapeString(string value)
     {
-      string e_Value = String.Format("\"{0}\", ", value.Replace("\"", "'"));
-      return e_Value;
+      return String.Format("\"{0}\", ", value.Replace("\"", "'"));
     }
 
     private void FormatCells(ExcelRange cells, ColumnFormat format)
@@ -169,9 +167,8 @@ namespace Telnotra.Reports
               if(!column.ColumnName.StartsWith("Id", true, null))
               {
                 s.Write(EscapeString(line.Replace("_", " ")));
-                int num1 = ncolumns + 1;
-                ncolumns = num1;
-                columns.Add(colcount, num1);
+                ncolumns++;
+                columns.Add(colcount, ncolumns);
                 String sColumnType = column.DataType.ToString();
                 switch(sColumnType)
                 {
@@ -313,7 +310,7 @@ namespace Telnotra.Reports
 
       foreach(Parametro parameter in Reporte.Parametros)
       {
-        if(string.Compare(parameter.Nombre, "empresa", true) == 0 && (parameter.TipoValor == TipoValor.Unico) == true)
+        if(string.Compare(parameter.Nombre, "empresa", true) == 0 && parameter.TipoValor == TipoValor.Unico)
         {
           row++;
           c = ws.Cells[row, 1, ++row, 10];
@@ -366,9 +363,7 @@ namespace Telnotra.Reports
 
     public void GenerarEncabezadoPDF(Document document, SubReporte subreporte, CultureInfo culture, ref int row)
     {
-      string company = Configuration.ConfigHelper.GetString("Telnotra.MVC.Company");
-
-      Paragraph e_Paragraph = new Paragraph(string.Format("{0} | {1}", company, Reporte.Titulo), CompanyFont);
+      Paragraph e_Paragraph = new Paragraph(string.Format("{0} | {1}", NombreEmpresa, Reporte.Titulo), CompanyFont);
       e_Paragraph.Alignment = Element.ALIGN_RIGHT;
       e_Paragraph.SpacingAfter = 0;
       document.Add(e_Paragraph);
@@ -1068,7 +1063,7 @@ namespace Telnotra.Reports
     {
       using (Document document = new Document(Reporte.Orientacion == TipoOrientacion.Apaisado ? PageSize.Letter.Rotate() : PageSize.Letter))
       {
-        using (System.IO.FileStream output = System.IO.File.Create(filename))
+        using (FileStream output = File.Create(filename))
         {
           GenerarPDF(document, output);
         }
@@ -1344,10 +1339,9 @@ namespace Telnotra.Reports
         {
           lastIndex = 0;
           totalCell = null;
-          foreach (TipoCalculo calculus1 in calculos)
+          foreach (TipoCalculo tipo in calculos)
           {
             totalCell = null;
-            TipoCalculo tipo = calculus1;
             if (tipo > TipoCalculo.Sumar)
             {
               if (tipo == TipoCalculo.Total)
@@ -1361,7 +1355,7 @@ namespace Telnotra.Reports
             }
             else
             {
-              switch (calculus1)
+              switch (tipo)
               {
                 case TipoCalculo.Ninguno:
                   totalCell = new PdfPCell();
