@@ -110,7 +110,7 @@ namespace Telnotra.Reports.Data
             command["P_Descripcion"] = registro.Descripcion;
             command["P_Titulo"] = registro.Titulo;
             command["P_Orden"] = registro.Orden;
-            command["P_Valor"] = registro.Valor as Object;
+            command["P_Valor"] = registro.Valor;
             command["P_Argumentos"] = registro.Argumentos;
             command["P_Campos"] = registro.Campos;
             command["P_CveTipo"] = TipoParametroHelper.ToString(registro.Tipo);
@@ -232,9 +232,7 @@ namespace Telnotra.Reports.Data
             Command command = CommandsHelper.GetCommand("Reportes.Obtener");
             command["P_CveStatus"] = StatusReporteHelper.ToString(status);
 
-            Reportes answer = command.GetCollection(ConnectionStringName, typeof(Reportes), conexion) as Reportes;
-            
-            return answer;
+            return command.GetCollection(ConnectionStringName, typeof(Reportes), conexion) as Reportes;
         }
 
         public static Parametro ObtenerParametro(UInt32 id, DbConnection conexion = null)

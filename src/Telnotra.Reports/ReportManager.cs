@@ -6,7 +6,6 @@ using Telnotra.Data;
 using Telnotra.Data.Wrappers;
 using Telnotra.Entities;
 using Telnotra.Exceptions;
-using Telnotra.Reports;
 using Telnotra.Reports.Data;
 using Telnotra.Reports.Properties;
 using Telnotra.Security;
@@ -39,7 +38,7 @@ namespace Telnotra.Reports
             SubReportes lastSubReports;
             uint idUsuario = ObtenerIdEmpleadoEnSesion();
 
-            using (TransactionWrapper tw = new TransactionWrapper(Telnotra.Reports.Data.DAReportes.ConnectionStringName))
+            using (TransactionWrapper tw = new TransactionWrapper(DAReportes.ConnectionStringName))
             {
                 DbConnection conn = tw.Connection;
                 DbTransaction trans = tw.Transaction;
@@ -137,7 +136,7 @@ namespace Telnotra.Reports
         /// <returns>Datos del reporte solicitado, null en caso de no localizarlos.</returns>
         public static Reporte ObtenerReporte(uint id)
         {
-            return DAReportes.Obtener(id, (DbConnection)null);
+            return DAReportes.Obtener(id, null);
         }
 
         /// <summary>
@@ -156,7 +155,7 @@ namespace Telnotra.Reports
         /// <returns>Datos del reporte solicitado, null en caso de no localizarlos.</returns>
         public static Reporte ObtenerReporte(String nombre)
         {
-            return DAReportes.Obtener(nombre, (DbConnection)null);
+            return DAReportes.Obtener(nombre, null);
         }
 
         /// <summary>
@@ -165,7 +164,7 @@ namespace Telnotra.Reports
         /// <returns>Datos de los reportes solicitados, vacía en caso de no localizarlos.</returns>
         public static Reportes ObtenerReportes(StatusReporte status=StatusReporte.Todos)
         {
-            return DAReportes.Obtener(status, (DbConnection)null);
+            return DAReportes.Obtener(status, null);
         }
 
         /// <summary>
@@ -185,7 +184,7 @@ namespace Telnotra.Reports
                     continue;
                 }
                 idCatalogoValoresCampo = parametro.Valor.ToString();
-                ValoresCampo valoresCampo = DAValoresCampo.ObtenerValores(idCatalogoValoresCampo, (DbConnection)null);
+                ValoresCampo valoresCampo = DAValoresCampo.ObtenerValores(idCatalogoValoresCampo, null);
                 sbValores.Length = 0;
                 i = 0;
                 foreach(ValorCampo valorCampo in valoresCampo)
@@ -208,8 +207,7 @@ namespace Telnotra.Reports
         /// <returns>Conjunto de datos completo.</returns>
         public static DataSet ProcesarReporte(Reporte reporte)
         {
-            DataSet ds;
-            Reporte r = DAReportes.Obtener(reporte.Id, (DbConnection)null);
+            Reporte r = DAReportes.Obtener(reporte.Id, null);
 
             if(r == null)
             {
@@ -221,9 +219,7 @@ namespace Telnotra.Reports
                 throw new TelnotraSecurityException(Resources.ReporteNoDisponible);
             }
 
-            ds = DAReportes.ProcesarReporte(r, reporte.Parametros, ObtenerIdEmpleadoEnSesion(), null);
-            
-            return ds;
+            return DAReportes.ProcesarReporte(r, reporte.Parametros, ObtenerIdEmpleadoEnSesion(), null);
         }
     }
 }
