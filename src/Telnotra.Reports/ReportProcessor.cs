@@ -572,7 +572,6 @@ namespace Telnotra.Reports
       {
         subReporte = Reporte.SubReportes[0];
         ws.Name = subReporte.Nombre;
-        subReporteTieneTotales = subReporte.Totales == LogicalReporte.Verdadero;
       }
 
       GenerarEncabezadoExcel(ws, ref row);
@@ -639,8 +638,6 @@ namespace Telnotra.Reports
             row = 1;
             GenerarEncabezadoExcel(ws, ref row);
           }
-
-          subReporteTieneTotales = subReporte.Totales == LogicalReporte.Verdadero;
         }
         else
         {
